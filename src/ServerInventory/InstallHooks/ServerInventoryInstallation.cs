@@ -1,19 +1,12 @@
 using System.Xml;
 using Brareza.Common;
-using Brareza.NS.IdentityManagement;
 using Brareza.NS.ItemManagement;
 using Brareza.NS.Logging;
-using Brareza.NS.NotificationServices;
 using Brareza.NS.StandardItems.Product;
-using Brareza.NS.StandardItems.Product.OrderedTasks;
 using Brareza.ServerInventory.Constants;
 using Brareza.ServerInventory.DAL;
 using Brareza.ServerInventory.Licensing;
-using Brareza.NS;
-using Brareza.NS.Configuration;
 using Brareza.NS.ContextManagement;
-using Brareza.NS.Runtime;
-using Brareza.NS.SchedulingServices;
 using Brareza.ServerInventory;
 
 namespace Brareza.ServerInventory

@@ -2,19 +2,15 @@ namespace Brareza.ServerInventory {
 	using System;
 	using System.Collections;
 	using Brareza.NS.StandardItems.Messaging;
-	using Brareza.Profiling;
 	using System.Data;
 	using Brareza.NS.ContextManagement;
 	using Brareza.Resource.StandardResources;
 	using Brareza.NS.ItemManagement;
-	using Brareza.NS.StandardItems.Prerequisites;
 	using Brareza.NS.Licensing;
 	using Brareza.NS.Logging;
 	using System.Xml;
-	using Brareza.NS.Events;
 	using System.Data.SqlClient;
 	using Brareza.ServerInventory;
-	using Brareza.Resource;
 
 
 	[System.Runtime.InteropServices.GuidAttribute ("2c209b89-f700-498f-937f-4b50ed6688d1")]

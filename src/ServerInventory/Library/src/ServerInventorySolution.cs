@@ -2,14 +2,9 @@ namespace Brareza.ServerInventory
 {
     using System;
     using System.Collections;
-    using Brareza.NS.Configuration;
     using Brareza.NS.ContextManagement;
-    using Brareza.NS.Runtime;
-    using Brareza.NS.SchedulingServices;
     using Brareza.NS.StandardItems.Product;
-    using Brareza.NS;
     using System.Reflection;
-    using Brareza.Schema;
     using Brareza.ServerInventory;
     using System.Data;
     using Brareza.ServerInventory.DAL;

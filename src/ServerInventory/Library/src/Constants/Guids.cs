@@ -2,8 +2,6 @@ using System;
 using Brareza.NS.Logging;
 using Brareza.NS.ItemManagement;
 using Brareza.NS.Licensing;
-using Brareza.NS.StandardItems.Utility;
-using Brareza.Schema;
 
 namespace Brareza.ServerInventory.Constants
 {

@@ -6,7 +6,6 @@ using System.Xml.XPath;
 using Brareza.NS.ContextManagement;
 using Brareza.Common;
 using System.Data;
-using Brareza.NS.NotificationServices;
 using Brareza.Profiling.CodeProfiling;
 using Brareza.NS.ResourceManagement;
 using Brareza.NS.Logging;

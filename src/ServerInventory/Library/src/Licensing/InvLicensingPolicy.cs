@@ -21,8 +21,7 @@ namespace Brareza.ServerInventory.Licensing
 		private const string reclaimResourcesSql = @"select distinct ResourceGuid
                             from LicenseInUse l  
                             left join {0} inv on _ResourceGuid = ResourceGuid
-                            where _ResourceGuid is null and LicensingPolicyGuid = @LicensingPolicyGuid
-                            and lower(inv.Agent) in ( 'server inventory', 'server inventory agent')";
+                            where _ResourceGuid is null and LicensingPolicyGuid = @LicensingPolicyGuid";
 		
 		// Constructor
 		public LicensingPolicyServerInventorySolution(Guid productGuid, XPathNavigator policyDoc)

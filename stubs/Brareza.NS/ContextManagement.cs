@@ -32,7 +32,7 @@ namespace Brareza.NS.ContextManagement
 
 		public static DatabaseContext GetContext()
 		{
-			return new DatabaseContext(false);
+			return GetContext(false);
 		}
 
 		public static DatabaseContext GetContext(bool transactional)

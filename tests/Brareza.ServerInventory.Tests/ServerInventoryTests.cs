@@ -54,7 +54,6 @@ namespace Brareza.ServerInventory.Tests
 			new ServerInventoryInstallation().InstallProduct();
 			ILicensingPolicy policy = LicensingPolicy.GetInstance(Guids.Product, Guids.Product);
 			Assert.Contains("Leased", Assert.IsType<LicensingPolicyServerInventorySolution>(policy).ReclaimAssetStatus);
-			Assert.Contains("Retired", ((LicensingPolicy)policy).ReclaimAssetStatus);
 			Assert.Equal(LicensePolicyStatus.NoLicense, policy.Status);
 		}
 

@@ -134,16 +134,17 @@ namespace Brareza.NS.Licensing
 
 		protected void DepositReclaimsFromDatabaseCommand(IDbCommand cmd)
 		{
-			foreach (string resourceGuid in ReadFirstColumn(cmd))
+			using (DatabaseContext dc = DatabaseContext.GetContext())
 			{
-				using (DatabaseContext dc = DatabaseContext.GetContext())
+				IDbCommand delete = dc.CreateCommand("delete from LicenseInUse where ResourceGuid = @ResourceGuid and LicensingPolicyGuid = @LicensingPolicyGuid");
+				IDbDataParameter resource = dc.AddParameter(delete, "ResourceGuid", DbType.String);
+				dc.AddParameter(delete, "LicensingPolicyGuid", DbType.Guid).Value = LicensingPolicyGuid;
+				foreach (string resourceGuid in ReadFirstColumn(cmd))
 				{
-					IDbCommand delete = dc.CreateCommand("delete from LicenseInUse where ResourceGuid = @ResourceGuid and LicensingPolicyGuid = @LicensingPolicyGuid");
-					dc.AddParameter(delete, "ResourceGuid", DbType.String).Value = resourceGuid;
-					dc.AddParameter(delete, "LicensingPolicyGuid", DbType.Guid).Value = LicensingPolicyGuid;
+					resource.Value = resourceGuid;
 					delete.ExecuteNonQuery();
+					EventLog.ReportVerbose("Reclaimed the licence of resource " + resourceGuid, "LicensingPolicy");
 				}
-				EventLog.ReportVerbose("Reclaimed the licence of resource " + resourceGuid, "LicensingPolicy");
 			}
 		}
 
@@ -164,13 +165,13 @@ namespace Brareza.NS.Licensing
 
 		private static string[] ReadFirstColumn(IDbCommand cmd)
 		{
-			List<string> resources = new List<string>();
+			List<string> values = new List<string>();
 			using (IDataReader reader = cmd.ExecuteReader())
 			{
 				while (reader.Read())
-					resources.Add(reader.GetValue(0).ToString());
+					values.Add(reader.GetValue(0).ToString());
 			}
-			return resources.ToArray();
+			return values.ToArray();
 		}
 
 		private int CountLicensesInUse(string condition, Guid resourceGuid)

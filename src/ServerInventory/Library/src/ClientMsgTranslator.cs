@@ -204,7 +204,7 @@ namespace Brareza.ServerInventory {
 				XmlNode mainNode = doc.SelectSingleNode("//from/resource");
 				if(mainNode.Attributes["guid"] != null)
 				{
-					strResGuid = mainNode.Attributes["guid"].Value.ToString();
+					strResGuid = mainNode.Attributes["guid"].Value;
 				}				
 			}
 			if(doc.SelectSingleNode("//resource/key") != null)
@@ -216,11 +216,11 @@ namespace Brareza.ServerInventory {
 					strKeyName="name.domain";
 					if(attrNode.Attributes["value"] != null)
 					{
-						strKeyValue = attrNode.Attributes["value"].Value.ToString();
+						strKeyValue = attrNode.Attributes["value"].Value;
 					}	
 					if(attrNode.ParentNode.Attributes["guid"] !=null)
 					{
-						strResGuid=attrNode.ParentNode.Attributes["guid"].Value.ToString();
+						strResGuid=attrNode.ParentNode.Attributes["guid"].Value;
 					}	
 				
 				}
@@ -470,14 +470,14 @@ namespace Brareza.ServerInventory {
 						ComputerResource computerItem=(ComputerResource)Item.GetItem(new Guid(strResGuid),ItemLoadFlags.Writeable);
                         if (computerItem.AssetState != Brareza.ServerInventory.Constants.Guids.ActiveStatusGuid)
 						{
-                            computerItem.AssetState = new Guid(Brareza.ServerInventory.Constants.Guids.ActiveStatusGuid.ToString());
+                            computerItem.AssetState = Brareza.ServerInventory.Constants.Guids.ActiveStatusGuid;
 							computerItem.Save();
 						}
 					}
 				}
 				catch(System.Exception exp)
 				{
-					EventLog.ReportWarning(exp.Message.ToString());
+					EventLog.ReportWarning(exp.Message);
 					if(ctx.CanCommit)
 					{ 
 						ctx.Rollback();

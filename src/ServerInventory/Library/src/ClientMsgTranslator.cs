@@ -181,22 +181,22 @@ namespace Brareza.ServerInventory {
 				EventLog.ReportWarning(strMessage, "LicenseManager::RequestLicense");				
 			}
 		}
-		private ArrayList GetResourceGuidEx(string path,string Clientmessage)
+		private ArrayList GetResourceGuidEx(string messageOrPath,string caller)
 		{
 			
 			string strKeyValue=string.Empty;
 			string strKeyName=string.Empty;
 			string strResGuid=string.Empty;
-			EventLog.ReportVerbose(path,"XML ");
+			EventLog.ReportVerbose(messageOrPath,"XML ");
 			ArrayList arrResource=new ArrayList();
 			XmlDocument doc = new XmlDocument();
-			if(Clientmessage!=string.Empty)
+			if(caller!=string.Empty)
 			{
-				doc.LoadXml(path);//vale in case of message from the agent
+				doc.LoadXml(messageOrPath);//vale in case of message from the agent
 			}
 			else
 			{
-				doc.Load(path);//vale in case of filehandle
+				doc.Load(messageOrPath);//vale in case of filehandle
 			}
 
 			if(doc.SelectSingleNode("//from/resource") != null)

@@ -24,8 +24,8 @@ namespace Brareza.ServerInventory.Licensing
                             where _ResourceGuid is null and LicensingPolicyGuid = @LicensingPolicyGuid";
 		
 		// Constructor
-		public LicensingPolicyServerInventorySolution(Guid productGuid, XPathNavigator policyDoc)
-			: base(productGuid, policyDoc)
+		public LicensingPolicyServerInventorySolution(Guid licensingPolicyGuid, XPathNavigator policyDoc)
+			: base(licensingPolicyGuid, policyDoc)
 		{
 			if ( policyDoc.SelectSingleNode("inventoryClassGuid") != null )
 				this.inventoryClassGuid = new Guid( policyDoc.SelectSingleNode("inventoryClassGuid").Value );

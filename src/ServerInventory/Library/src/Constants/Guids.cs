@@ -7,7 +7,7 @@ namespace Brareza.ServerInventory.Constants
 {
 	public class Guids
 	{
-		public Guids() {;}
+		public Guids() {}
 
 		public static readonly Guid Product = new Guid("6772A2A4-DD9D-4497-89CD-15FBF7DE3F7D");
 		public static readonly Guid ProductInstall = new Guid("54cc0991-4123-42cb-910b-21a13a7ca617");
